@@ -206,7 +206,7 @@ namespace ExcelLib
                         {
                             StyleNumberingFormat.Add(copy.FormatCode, copy);
                         }
-                        USER_NUMBERING = Math.Max(USER_NUMBERING, (int)copy.NumberFormatId);
+                        USER_NUMBERING = Math.Max(USER_NUMBERING, (int)copy.NumberFormatId.Value);
                     }
                     USER_NUMBERING++;
                 }
@@ -246,10 +246,10 @@ namespace ExcelLib
                     {
                         StyleNumberIndex sni = new StyleNumberIndex();
                         sni.Number = idx++;
-                        sni.FontID = (int)(odex.FontId == null ? 0 : odex.FontId);
-                        sni.FillId = (int)(odex.FillId == null ? 0 : odex.FillId);
-                        sni.BorderId = (int)(odex.BorderId == null ? 0 : odex.BorderId);
-                        sni.NumberingID = (int)(odex.NumberFormatId == null ? 0 : odex.NumberFormatId);
+                        sni.FontID = (int)(odex.FontId == null ? 0 : odex.FontId.Value);
+                        sni.FillId = (int)(odex.FillId == null ? 0 : odex.FillId.Value);
+                        sni.BorderId = (int)(odex.BorderId == null ? 0 : odex.BorderId.Value);
+                        sni.NumberingID = (int)(odex.NumberFormatId == null ? 0 : odex.NumberFormatId.Value);
                         if (odex.Alignment != null)
                         {
                             if (odex.Alignment.Horizontal != null)
@@ -495,6 +495,7 @@ namespace ExcelLib
             {
                 wspart = (WorksheetPart)wbpart.GetPartById(foundSheet.Id);
                 sheets = wbpart.Workbook.Sheets;
+                sheet = foundSheet;
             }
             if (foundSheet != null && startSheetName.Length == 0)
             {
@@ -539,6 +540,7 @@ namespace ExcelLib
                     startSheetName = sheet.Name;
                 }
                 writeFlag = true;
+                ret = true;
             }
 
             return ret;
@@ -1288,7 +1290,7 @@ namespace ExcelLib
                 {
                     if (dic.Key == formatCode)
                     {
-                        thisStyleNumberIndex.NumberingID = (Int32)dic.Value.NumberFormatId;
+                        thisStyleNumberIndex.NumberingID = (Int32)dic.Value.NumberFormatId.Value;
                         break;
                     }
                 }
@@ -1732,6 +1734,7 @@ namespace ExcelLib
 
                 sw.Close();
             }
+            ret = true;
 
             return ret;
         }

@@ -373,5 +373,24 @@ namespace ExcelLib.Tests
                 Assert.Equal(formats, styles.CellFormats.Elements<CellFormat>().Count());
             }
         }
+        [Fact]
+        public void RoundTripsThroughComInterface()
+        {
+            IExcelLib excel = new ExcelLib();
+            string path = PathOf("com.xlsx");
+            Assert.True(excel.Open(path, false));
+            Assert.True(excel.CreateSheet(1));
+            Assert.True(excel.SetSheetName("COM"));
+            excel.SetValue("A", 1, "com");
+            excel.SetValue("B", 2, "7");
+            excel.CloseSheet();
+            excel.Close();
+
+            Assert.True(excel.Open(path, true));
+            Assert.True(excel.OpenSheetName("COM"));
+            Assert.Equal("com", excel.GetValue("A", 1));
+            Assert.Equal("7", excel.GetValue("B", 2));
+            Assert.Equal(2, excel.GetDataCount());
+        }
     }
 }

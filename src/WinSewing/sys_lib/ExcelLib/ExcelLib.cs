@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 namespace ExcelLib
 {
     [ClassInterface(ClassInterfaceType.None)]
-    public static class ExcelLib
+    public class ExcelLib : IExcelLib
     {
         enum Constants { xlCenter = +2, xlLeft = +1, xlRight = +3, xlTop = +10, xlBottom = +11 };
         enum hrz
@@ -1750,8 +1750,9 @@ namespace ExcelLib
         /// <param name="strSMTPUserID">SMTPユーザID</param>
         /// <param name="strSMTPUserPW">SMTPユーザパスワード</param>
         /// <param name="nSMTPPort">SMTPポート番号</param>
+        /// <param name="nTLS">0以外: STARTTLS、0: SSL接続</param>
         /// <param name="strMailPath">添付ファイルパス</param>
-        public static String SendMailSMTPforSSL(string strFromAddress, string strToAddress, string strBCCAddress,  string strSMTPServerName, string strSMTPUserID, string strSMTPUserPW, int nSMTPPort, string strMailPath)
+        public static String SendMailSMTPforSSL(string strFromAddress, string strToAddress, string strBCCAddress,  string strSMTPServerName, string strSMTPUserID, string strSMTPUserPW, int nSMTPPort, int nTLS, string strMailPath)
         {
             //送信結果
             string strRet = "";
@@ -1767,7 +1768,7 @@ namespace ExcelLib
                 using (var client = new SmtpClient())
                 {
                     //eml を送信する
-                    client.Connect(strSMTPHost, nPortNo, MailKit.Security.SecureSocketOptions.SslOnConnect);
+                    client.Connect(strSMTPHost, nPortNo, nTLS != 0 ? MailKit.Security.SecureSocketOptions.StartTls : MailKit.Security.SecureSocketOptions.SslOnConnect);
                     client.Authenticate(strSMTPUser, strSMTPPW);
                     if (strMailPath != null && strMailPath != "" && System.IO.File.Exists(strMailPath))
                     {
@@ -1799,6 +1800,45 @@ namespace ExcelLib
                 strRet += "error " + error.Message;
             }
             return strRet;
+        }
+
+        // COM クライアント向け IExcelLib の実装（static メソッドを呼ぶ）
+        bool IExcelLib.Open(string fileName, bool readOnly) { return Open(fileName, readOnly); }
+        void IExcelLib.Close() { Close(); }
+        short IExcelLib.GetSheetCount() { return GetSheetCount(); }
+        bool IExcelLib.CreateSheet(short nPage) { return CreateSheet(nPage); }
+        bool IExcelLib.OpenSheet(short nPage) { return OpenSheet(nPage); }
+        void IExcelLib.CloseSheet() { CloseSheet(); }
+        bool IExcelLib.SetSheetName(string nName) { return SetSheetName(nName); }
+        string IExcelLib.GetSheetName() { return GetSheetName(); }
+        void IExcelLib.SetValue(string columnName, short rowIndex, string text) { SetValue(columnName, rowIndex, text); }
+        void IExcelLib.SetValueEx(string columnName, short rowIndex, string text, int Horizontal, int Vertical, string formating) { SetValueEx(columnName, rowIndex, text, Horizontal, Vertical, formating); }
+        void IExcelLib.SetBkColor(int rgb) { SetBkColor(rgb); }
+        void IExcelLib.SetBkColorEx(string columnStart, short rowStart, string columnEnd, short rowEnd, int rgb) { SetBkColorEx(columnStart, rowStart, columnEnd, rowEnd, rgb); }
+        void IExcelLib.SetTextColor(int rgb) { SetTextColor(rgb); }
+        void IExcelLib.SetBold(bool flag) { SetBold(flag); }
+        void IExcelLib.SetFontSize(int rgb) { SetFontSize(rgb); }
+        void IExcelLib.SetFont(string fontName, int fontnsize, bool bold) { SetFont(fontName, fontnsize, bold); }
+        void IExcelLib.SetFontEx(short columnStart, short rowStart, short columnEnd, short rowEnd, string fontName, short fontSize, bool bold) { SetFontEx(columnStart, rowStart, columnEnd, rowEnd, fontName, fontSize, bold); }
+        void IExcelLib.SetHorizontal(int Horizontal) { SetHorizontal(Horizontal); }
+        void IExcelLib.SetVertical(int Vertical) { SetVertical(Vertical); }
+        void IExcelLib.SetColumnWidth(short Index, int Width) { SetColumnWidth(Index, Width); }
+        void IExcelLib.SetLineHeight(short Index, int nHeight) { SetLineHeight(Index, nHeight); }
+        void IExcelLib.SetMerge(string columnStart, short rowStart, string columnEnd, short rowEnd) { SetMerge(columnStart, rowStart, columnEnd, rowEnd); }
+        void IExcelLib.Keisen(string columnStart, short rowStart, string columnEnd, short rowEnd, int style, short waku) { Keisen(columnStart, rowStart, columnEnd, rowEnd, style, waku); }
+        void IExcelLib.FreezePanes(string columnName, short rowIndex) { FreezePanes(columnName, rowIndex); }
+        void IExcelLib.ShrinkToFit(string columnName, short rowIndex, bool flag) { ShrinkToFit(columnName, rowIndex, flag); }
+        void IExcelLib.ShrinkToFitEx(string columnStart, short rowStart, string columnEnd, short rowEnd, bool flag) { ShrinkToFitEx(columnStart, rowStart, columnEnd, rowEnd, flag); }
+        void IExcelLib.WrapText(string columnName, short rowIndex, bool flag) { WrapText(columnName, rowIndex, flag); }
+        void IExcelLib.WrapTextEx(string columnStart, short rowStart, string columnEnd, short rowEnd, bool flag) { WrapTextEx(columnStart, rowStart, columnEnd, rowEnd, flag); }
+        short IExcelLib.GetLastSheet() { return GetLastSheet(); }
+        string IExcelLib.GetValue(string columnName, short rowIndex) { return GetValue(columnName, rowIndex); }
+        bool IExcelLib.OpenSheetName(string sheetName) { return OpenSheetName(sheetName); }
+        short IExcelLib.GetDataCount() { return GetDataCount(); }
+        bool IExcelLib.ToCsv(string columnName) { return ToCsv(columnName); }
+        string IExcelLib.SendMailSMTPforSSL(string strFromAddress, string strToAddress, string strBCCAddress, string strSMTPServerName, string strSMTPUserID, string strSMTPUserPW, int nSMTPPort, int nTLS, string strMail)
+        {
+            return SendMailSMTPforSSL(strFromAddress, strToAddress, strBCCAddress, strSMTPServerName, strSMTPUserID, strSMTPUserPW, nSMTPPort, nTLS, strMail);
         }
     }
 }

@@ -33,10 +33,7 @@ namespace ExcelLib.Tests
 
         static Cell CellAt(SpreadsheetDocument doc, string reference)
         {
-            WorkbookPart wb = doc.WorkbookPart;
-            Sheet first = wb.Workbook.Sheets.Elements<Sheet>().First();
-            WorksheetPart part = (WorksheetPart)wb.GetPartById(first.Id);
-            return part.Worksheet.Descendants<Cell>().Single(c => c.CellReference == reference);
+            return FirstWorksheet(doc).Descendants<Cell>().Single(c => c.CellReference == reference);
         }
 
         static CellFormat FormatOf(SpreadsheetDocument doc, string reference)

@@ -81,8 +81,6 @@ namespace SmtpStub
                 names.AddDnsName("localhost");
                 names.AddIpAddress(IPAddress.Loopback);
                 request.CertificateExtensions.Add(names.Build());
-                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-                request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
                 return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
             }
         }

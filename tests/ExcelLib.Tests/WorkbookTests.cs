@@ -104,6 +104,7 @@ namespace ExcelLib.Tests
             ExcelLib.SetValue("F", 1, "12:30");
             ExcelLib.SetValue("G", 1, "=B1+1");
             ExcelLib.SetValueEx("H", 1, "2.5", 3, 10, "0.000");
+            ExcelLib.SetValueEx("I", 1, "=B1*2", 0, 0, "0.0");
             ExcelLib.CloseSheet();
             ExcelLib.Close();
 
@@ -122,7 +123,8 @@ namespace ExcelLib.Tests
                 Assert.Equal(CellValues.Number, CellAt(doc, "F1").DataType.Value);
                 Assert.Equal(12.5 / 24, double.Parse(CellAt(doc, "F1").CellValue.Text, System.Globalization.CultureInfo.InvariantCulture), 9);
                 Assert.Equal("[h]:mm", FormatCodeOf(doc, "F1"));
-                Assert.Contains("B1+1", CellAt(doc, "G1").CellFormula.Text);
+                Assert.Equal("B1+1", CellAt(doc, "G1").CellFormula.Text);
+                Assert.Equal("B1*2", CellAt(doc, "I1").CellFormula.Text);
                 Assert.Equal("0.000", FormatCodeOf(doc, "H1"));
                 Assert.Equal(HorizontalAlignmentValues.Right, FormatOf(doc, "H1").Alignment.Horizontal.Value);
                 Assert.Equal(VerticalAlignmentValues.Top, FormatOf(doc, "H1").Alignment.Vertical.Value);
@@ -225,6 +227,12 @@ namespace ExcelLib.Tests
             ExcelLib.Keisen("D", 1, "D", 1, 3, 9);
             ExcelLib.Keisen("D", 1, "D", 1, 4, 10);
             ExcelLib.CloseSheet();
+            ExcelLib.CreateSheet(2);
+            ExcelLib.Keisen("F", 1, "F", 1, 1, 0);
+            ExcelLib.CloseSheet();
+            ExcelLib.CreateSheet(3);
+            ExcelLib.SetValue("A", 1, "x");
+            ExcelLib.CloseSheet();
             ExcelLib.Close();
 
             using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
@@ -243,6 +251,11 @@ namespace ExcelLib.Tests
                 Assert.Equal(BorderStyleValues.Thick, d1.TopBorder.Style.Value);
                 Assert.Equal(BorderStyleValues.Dashed, d1.BottomBorder.Style.Value);
                 Assert.Equal(BorderStyleValues.Dotted, d1.RightBorder.Style.Value);
+                Sheet[] all = doc.WorkbookPart.Workbook.Sheets.Elements<Sheet>().ToArray();
+                Cell f1 = ((WorksheetPart)doc.WorkbookPart.GetPartById(all[1].Id)).Worksheet.Descendants<Cell>().Single();
+                Border f1Border = borders[doc.WorkbookPart.WorkbookStylesPart.Stylesheet.CellFormats.Elements<CellFormat>().ElementAt((int)f1.StyleIndex.Value).BorderId.Value];
+                Assert.Equal(BorderStyleValues.Thin, f1Border.TopBorder.Style.Value);
+                Assert.Equal("A1", ((WorksheetPart)doc.WorkbookPart.GetPartById(all[2].Id)).Worksheet.Descendants<Cell>().Single().CellReference.Value);
             }
         }
         [Fact]
@@ -254,7 +267,8 @@ namespace ExcelLib.Tests
                 WorkbookPart wb = doc.AddWorkbookPart();
                 wb.Workbook = new Workbook(new Sheets());
                 SharedStringTablePart sst = wb.AddNewPart<SharedStringTablePart>();
-                sst.SharedStringTable = new SharedStringTable(new SharedStringItem(new Text("shared")));
+                sst.SharedStringTable = new SharedStringTable(new SharedStringItem(new Run(new Text("sha")), new Run(new Text("red")),
+                    new PhoneticRun(new Text("シェアード")) { BaseTextStartIndex = 0, EndingBaseIndex = 2 }));
                 string[] names = { "First", "Second" };
                 for (int i = 0; i < names.Length; i++)
                 {
@@ -277,6 +291,8 @@ namespace ExcelLib.Tests
             Assert.Equal("shared", ExcelLib.GetValue("A", 3));
             Assert.Equal("", ExcelLib.GetValue("C", 1));
             Assert.Equal(3, ExcelLib.GetDataCount());
+            Assert.True(ExcelLib.ToCsv(PathOf("read.csv")));
+            Assert.EndsWith("\"shared\"" + Environment.NewLine, File.ReadAllText(PathOf("read.csv"), Encoding.GetEncoding("Shift_JIS")));
             Assert.True(ExcelLib.OpenSheetName("Second"));
             Assert.Equal("Second", ExcelLib.GetSheetName());
             Assert.False(ExcelLib.OpenSheet(3));
@@ -297,20 +313,22 @@ namespace ExcelLib.Tests
             ExcelLib.Open(path, false);
             ExcelLib.CreateSheet(1);
             ExcelLib.SetValue("A", 1, "名前");
-            ExcelLib.SetValue("B", 1, "123");
-            ExcelLib.SetValue("A", 2, "abc");
-            ExcelLib.SetValue("B", 2, "1.5");
+            ExcelLib.SetValue("C", 1, "123");
+            ExcelLib.SetValue("B", 2, "say \"hi\"");
+            ExcelLib.SetValue("C", 2, "1.5");
+            ExcelLib.SetValue("A", 3, "=C1*2");
             ExcelLib.CloseSheet();
             ExcelLib.Close();
 
             ExcelLib.Open(path, true);
             ExcelLib.OpenSheet(1);
+            Assert.Equal("", ExcelLib.GetValue("A", 3));
             Assert.True(ExcelLib.ToCsv(csv));
             ExcelLib.Close();
 
             string nl = Environment.NewLine;
             Encoding sjis = Encoding.GetEncoding("Shift_JIS");
-            Assert.Equal(sjis.GetBytes("\"名前\",\"123\"" + nl + "\"abc\",\"1.5\"" + nl), File.ReadAllBytes(csv));
+            Assert.Equal(sjis.GetBytes("\"名前\",,\"123\"" + nl + ",\"say \"\"hi\"\"\",\"1.5\"" + nl + "\"\"" + nl), File.ReadAllBytes(csv));
         }
 
         [Theory]
@@ -370,6 +388,74 @@ namespace ExcelLib.Tests
                 Assert.Equal(formats, styles.CellFormats.Elements<CellFormat>().Count());
             }
         }
+        [Fact]
+        public void WritesIntoExistingRowsOfReopenedSheet()
+        {
+            string path = PathOf("rows.xlsx");
+            ExcelLib.Open(path, false);
+            ExcelLib.CreateSheet(1);
+            ExcelLib.SetValue("A", 1, "a");
+            ExcelLib.SetValue("C", 1, "c");
+            ExcelLib.SetValue("A", 3, "x");
+            ExcelLib.CloseSheet();
+            ExcelLib.Close();
+
+            // CloseSheet を呼ばずに Close しても書いた値は残る
+            Assert.True(ExcelLib.Open(path, false));
+            Assert.True(ExcelLib.OpenSheet(1));
+            ExcelLib.SetValue("B", 1, "b");
+            ExcelLib.SetValue("C", 1, "c2");
+            ExcelLib.SetValue("A", 2, "y");
+            ExcelLib.ShrinkToFit("A", 3, true);
+            ExcelLib.Close();
+
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
+            {
+                Row[] rows = FirstWorksheet(doc).Descendants<Row>().ToArray();
+                Assert.Equal(new uint[] { 1, 2, 3 }, rows.Select(r => r.RowIndex.Value));
+                Assert.Equal(new[] { "A1", "B1", "C1" }, rows[0].Elements<Cell>().Select(c => c.CellReference.Value));
+                Assert.Equal("c2", CellAt(doc, "C1").CellValue.Text);
+                Assert.Equal("x", CellAt(doc, "A3").CellValue.Text);
+                Assert.True(FormatOf(doc, "A3").Alignment.ShrinkToFit.Value);
+            }
+        }
+
+        [Fact]
+        public void KeepsDuplicateStylesOfExistingFile()
+        {
+            string path = PathOf("duplicates.xlsx");
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                WorkbookPart wb = doc.AddWorkbookPart();
+                wb.Workbook = new Workbook(new Sheets());
+                wb.AddNewPart<WorkbookStylesPart>().Stylesheet = new Stylesheet(
+                    new Fonts(new Font(new FontSize { Val = 11 }), new Font(new Italic(), new FontSize { Val = 11 }), new Font(new Bold(), new FontSize { Val = 11 })),
+                    new Fills(new Fill(new PatternFill { PatternType = PatternValues.None }), new Fill(new PatternFill { PatternType = PatternValues.Gray125 }),
+                        new Fill(new PatternFill(new ForegroundColor { Theme = 4 }) { PatternType = PatternValues.Solid })),
+                    new Borders(new Border(), new Border(), new Border(new LeftBorder { Style = BorderStyleValues.Thin })),
+                    new CellFormats(new CellFormat(), new CellFormat(), new CellFormat { FontId = 2, FillId = 2, BorderId = 2 }));
+                WorksheetPart ws = wb.AddNewPart<WorksheetPart>();
+                ws.Worksheet = new Worksheet(new SheetData(new Row(new Cell { CellReference = "A1", DataType = CellValues.String, CellValue = new CellValue("bold"), StyleIndex = 2 }) { RowIndex = 1 }));
+                wb.Workbook.Sheets.Append(new Sheet { Id = wb.GetIdOfPart(ws), SheetId = 1, Name = "S" });
+            }
+
+            Assert.True(ExcelLib.Open(path, false));
+            Assert.True(ExcelLib.OpenSheet(1));
+            ExcelLib.SetTextColor(0xFF0000);
+            ExcelLib.SetValue("A", 2, "red");
+            ExcelLib.CloseSheet();
+            ExcelLib.Close();
+
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
+            {
+                Assert.NotNull(FontOf(doc, "A1").Bold);
+                Assert.Equal(4u, doc.WorkbookPart.WorkbookStylesPart.Stylesheet.Fills.Elements<Fill>().ElementAt((int)FormatOf(doc, "A1").FillId.Value).PatternFill.ForegroundColor.Theme.Value);
+                Assert.Equal(BorderStyleValues.Thin, doc.WorkbookPart.WorkbookStylesPart.Stylesheet.Borders.Elements<Border>().ElementAt((int)FormatOf(doc, "A1").BorderId.Value).LeftBorder.Style.Value);
+                Assert.Equal("FF0000", FontOf(doc, "A2").Color.Rgb.Value);
+                Assert.NotEqual(CellAt(doc, "A1").StyleIndex.Value, CellAt(doc, "A2").StyleIndex.Value);
+            }
+        }
+
         [Fact]
         public void RoundTripsThroughComInterface()
         {

@@ -195,6 +195,11 @@ namespace ExcelLib
                         {
                             StyleBkColorList.Add(bkColor, copy);
                         }
+                        else
+                        {
+                            // 重複も番号（位置）を保つため別キーで残す
+                            StyleBkColorList.Add(bkColor + "_" + StyleBkColorList.Count(), copy);
+                        }
                     }
                 }
                 if (wsp.Stylesheet.NumberingFormats != null)
@@ -224,6 +229,10 @@ namespace ExcelLib
                         {
                             StyleFontList.Add(key, copy);
                         }
+                        else
+                        {
+                            StyleFontList.Add(key + "_" + StyleFontList.Count(), copy);
+                        }
                     }
                 }
                 if (wsp.Stylesheet.Borders != null)
@@ -235,6 +244,10 @@ namespace ExcelLib
                         if (!StyleBorderList.ContainsKey(key))
                         {
                             StyleBorderList.Add(key, copy);
+                        }
+                        else
+                        {
+                            StyleBorderList.Add(key + "_" + StyleBorderList.Count(), copy);
                         }
                     }
                 }
@@ -273,6 +286,10 @@ namespace ExcelLib
                         if (!StyleNumberList.ContainsKey(key))
                         {
                             StyleNumberList.Add(key, sni);
+                        }
+                        else
+                        {
+                            StyleNumberList.Add(key + "_" + sni.Number, sni);
                         }
                     }
                 }
@@ -402,6 +419,7 @@ namespace ExcelLib
             {
                 if (writeFlag == true)
                 {
+                    CloseSheet();
                     CreateStylesheet();
                     document.Save();
                     SelectSheet(startSheetName);
@@ -421,6 +439,7 @@ namespace ExcelLib
             StyleBorderList.Clear();
             StyleNumberingFormat.Clear();
             StyleLineHeightList.Clear();
+            UriPartDictionary.Clear();
         }
 
         public static Int16 GetSheetCount()
@@ -507,7 +526,7 @@ namespace ExcelLib
 
         public static void CloseSheet()
         {
-            if (StyleDataList.Data.Count() != 0 && writeFlag == true)
+            if ((StyleDataList.Data.Count() != 0 || KeisenList.Count() != 0) && writeFlag == true)
             {
                 CreateSheetData();
             }
@@ -571,7 +590,7 @@ namespace ExcelLib
             if (text.Length > 0 && text[0] == '=')
             {
                 CellFormula theCellFormula = new CellFormula();
-                theCellFormula.Text = text;
+                theCellFormula.Text = text.Substring(1);
                 theCell.Append(theCellFormula);
             }
             else
@@ -602,7 +621,7 @@ namespace ExcelLib
             if (text.Length > 0 && text[0] == '=')
             {
                 CellFormula theCellFormula = new CellFormula();
-                theCellFormula.Text = text;
+                theCellFormula.Text = text.Substring(1);
                 theCell.Append(theCellFormula);
                 StylePush();
                 SetNumberingStyle(formating);
@@ -1418,12 +1437,28 @@ namespace ExcelLib
             {
                 Int16 rowIndex = rowDic.Key;
                 Row row = null;
+                Boolean rowExists = false;
                 foreach (var cellDic in rowDic.Value.OrderBy(e => e.Key))
                 {
                     Cell theCell = (Cell)cellDic.Value.CloneNode(true);
                     if (row == null)
                     {
-                        row = new Row() { RowIndex = (UInt32)rowIndex };
+                        Row lastRow = sheetData.LastChild as Row;
+                        if (lastRow != null && lastRow.RowIndex.Value >= (UInt32)rowIndex)
+                        {
+                            // 既存の行があればそこへ書き、無ければ行番号順に挿入する
+                            row = sheetData.Elements<Row>().First(r => r.RowIndex.Value >= (UInt32)rowIndex);
+                            rowExists = row.RowIndex.Value == (UInt32)rowIndex;
+                            if (!rowExists)
+                            {
+                                row = row.InsertBeforeSelf(new Row() { RowIndex = (UInt32)rowIndex });
+                            }
+                        }
+                        else
+                        {
+                            row = new Row() { RowIndex = (UInt32)rowIndex };
+                            sheetData.Append(row);
+                        }
                         if (StyleLineHeightList.ContainsKey(rowIndex))
                         {
                             Int32 height = 0;
@@ -1431,9 +1466,30 @@ namespace ExcelLib
                             row.Height = (DocumentFormat.OpenXml.DoubleValue)height;
                             row.CustomHeight = true;
                         }
-                        sheetData.Append(row);
                     }
-                    row.Append(theCell);
+                    Cell lastCell = rowExists ? row.LastChild as Cell : null;
+                    if (lastCell != null && GetColumnIndexByName(lastCell.CellReference) >= GetColumnIndexByName(theCell.CellReference))
+                    {
+                        Int16 colIndex = GetColumnIndexByName(theCell.CellReference);
+                        // 既存のセルは置き換え（書式だけなら値を残す）、無ければ列順に挿入する
+                        Cell oldCell = row.Elements<Cell>().First(c => GetColumnIndexByName(c.CellReference) >= colIndex);
+                        if (GetColumnIndexByName(oldCell.CellReference) != colIndex)
+                        {
+                            oldCell.InsertBeforeSelf(theCell);
+                        }
+                        else if (theCell.CellValue == null && theCell.CellFormula == null)
+                        {
+                            oldCell.StyleIndex = theCell.StyleIndex;
+                        }
+                        else
+                        {
+                            row.ReplaceChild(theCell, oldCell);
+                        }
+                    }
+                    else
+                    {
+                        row.Append(theCell);
+                    }
                 }
             }
             StyleDataList.Data.Clear();
@@ -1625,7 +1681,7 @@ namespace ExcelLib
             }
             if (foundCell.CellFormula != null)
             {
-                return foundCell.CellValue.Text;
+                return foundCell.CellValue == null ? "" : foundCell.CellValue.Text;
             }
 
             // セルの値として保存されている文字列情報を取得する
@@ -1648,7 +1704,7 @@ namespace ExcelLib
                             var sstPart = wbpart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault();
                             if (sstPart != null && retText != "")
                             {
-                                retText = sstPart.SharedStringTable.ElementAt(int.Parse(retText)).InnerText;
+                                retText = string.Concat(sstPart.SharedStringTable.ElementAt(int.Parse(retText)).Descendants<Text>().Where(t => !(t.Parent is PhoneticRun)).Select(t => t.Text));
                             }
                         }
                         break;
@@ -1685,12 +1741,13 @@ namespace ExcelLib
             using (StreamWriter sw = new StreamWriter(columnName, false,enc))
             {
                 Int16 PrevRowIndex = -1;
+                Int16 PrevColIndex = 0;
                 foreach (var cell in wspart.Worksheet.Descendants<Cell>())
                 {
                     string retText = cell.InnerText;
                     if (cell.CellFormula != null)
                     {
-                        retText = cell.CellValue.Text;
+                        retText = cell.CellValue == null ? "" : cell.CellValue.Text;
                     }
                     else if (cell.DataType != null)
                     {
@@ -1708,7 +1765,7 @@ namespace ExcelLib
                                     var sstPart = wbpart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault();
                                     if (sstPart != null && retText != "")
                                     {
-                                        retText = sstPart.SharedStringTable.ElementAt(int.Parse(retText)).FirstChild.InnerText;
+                                        retText = string.Concat(sstPart.SharedStringTable.ElementAt(int.Parse(retText)).Descendants<Text>().Where(t => !(t.Parent is PhoneticRun)).Select(t => t.Text));
                                     }
                                 }
                                 break;
@@ -1723,12 +1780,14 @@ namespace ExcelLib
                             sw.WriteLine("");
                         }
                         PrevRowIndex = rowInx;
+                        PrevColIndex = 0;
                     }
-                    if (ColInx != 0)
+                    // 空きセルの分も区切りを出す
+                    for (; PrevColIndex < ColInx; PrevColIndex++)
                     {
                         sw.Write(",");
                     }
-                    sw.Write("\"" + retText + "\"");
+                    sw.Write("\"" + retText.Replace("\"", "\"\"") + "\"");
                 }
                 sw.WriteLine("");
 

@@ -109,11 +109,12 @@ namespace ExcelLib.Tests
         public void SendsOverStartTls()
         {
             IExcelLib excel = new ExcelLib();
-            string result = excel.SendMailSMTPforSSL("", "", "", "localhost", SmtpStubFixture.User, SmtpStubFixture.Password, smtp.StartTlsPort, 1, eml);
+            string result = excel.SendMailSMTPforSSL("from@example.com", "to@example.com", "", "localhost", SmtpStubFixture.User, SmtpStubFixture.Password, smtp.StartTlsPort, 1, eml);
 
             Assert.StartsWith("ok ", result);
             Assert.Equal("月次報告", SavedMessage().Subject);
-            Assert.Equal("receiver@example.com", SavedMessage().Headers["X-Envelope-To"]);
+            Assert.Equal("from@example.com", SavedMessage().From.Mailboxes.Single().Address);
+            Assert.Equal("to@example.com", SavedMessage().Headers["X-Envelope-To"]);
         }
 
         [Fact]
@@ -121,7 +122,7 @@ namespace ExcelLib.Tests
         {
             Assert.StartsWith("error", ExcelLib.SendMailSMTPforSSL("", "", "", "localhost", SmtpStubFixture.User, "wrong", smtp.SslPort, 0, eml));
             Assert.StartsWith("error", ExcelLib.SendMailSMTPforSSL("", "", "", "localhost", SmtpStubFixture.User, SmtpStubFixture.Password, smtp.StartTlsPort, 0, eml));
-            Assert.Equal("ok", ExcelLib.SendMailSMTPforSSL("", "", "", "localhost", SmtpStubFixture.User, SmtpStubFixture.Password, smtp.SslPort, 0, eml + ".missing"));
+            Assert.StartsWith("error", ExcelLib.SendMailSMTPforSSL("", "", "", "localhost", SmtpStubFixture.User, SmtpStubFixture.Password, smtp.SslPort, 0, eml + ".missing"));
             Assert.Empty(Directory.GetFiles(smtp.Folder, "*.eml"));
         }
     }

@@ -1834,8 +1834,9 @@ namespace ExcelLib
                         MimeMessage message2 = MimeMessage.Load(strMailPath);
 
                         var message = new MimeMessage();
-                        message.From.Add(new MailboxAddress(message2.From[0].Name, ((MailboxAddress)message2.From[0]).Address));
-                        message.To.Add(new MailboxAddress(message2.To[0].Name, ((MailboxAddress)message2.To[0]).Address));
+                        // 送信元・送信先は引数を優先し、空ならメールファイルのものを使う
+                        message.From.Add(strFromAddress != null && strFromAddress != "" ? new MailboxAddress("", strFromAddress) : new MailboxAddress(message2.From[0].Name, ((MailboxAddress)message2.From[0]).Address));
+                        message.To.Add(strToAddress != null && strToAddress != "" ? new MailboxAddress("", strToAddress) : new MailboxAddress(message2.To[0].Name, ((MailboxAddress)message2.To[0]).Address));
                         if (strBCCAddress != null && strBCCAddress != "")
                         {
                             message.Bcc.Add(new MailboxAddress("", strBCCAddress));
@@ -1849,7 +1850,7 @@ namespace ExcelLib
                     }
                     else
                     {
-                        strRet = "ok";
+                        strRet = "error mail file not found: " + strMailPath;
                     }
                     client.Disconnect(true);
                 }

@@ -220,10 +220,10 @@ namespace ExcelLib
                     foreach (Font oFont in wsp.Stylesheet.Fonts.OfType<Font>())
                     {
                         Font copy = (Font)oFont.CloneNode(true);
-                        string color = (DocumentFormat.OpenXml.OpenXmlElement)oFont.Color != null ? oFont.Color.Rgb == null ? "0" : oFont.Color.Rgb.Value : "0";
-                        string bold = (DocumentFormat.OpenXml.OpenXmlElement)oFont.Bold != null ? "True" : "False";
-                        string size = (DocumentFormat.OpenXml.OpenXmlElement)oFont.FontSize != null ? oFont.FontSize.Val.ToString() : "11";
-                        string name = (DocumentFormat.OpenXml.OpenXmlElement)oFont.FontName != null ? oFont.FontName.Val.ToString() : "ＭＳ Ｐゴシック";
+                        string color = oFont.Color != null ? oFont.Color.Rgb == null ? "0" : oFont.Color.Rgb.Value : "0";
+                        string bold = oFont.Bold != null ? "True" : "False";
+                        string size = oFont.FontSize != null ? oFont.FontSize.Val.ToString() : "11";
+                        string name = oFont.FontName != null ? oFont.FontName.Val.ToString() : "ＭＳ Ｐゴシック";
                         string key = color + "_" + bold + "_" + size + "_" + name;
                         if (!StyleFontList.ContainsKey(key))
                         {
@@ -267,19 +267,19 @@ namespace ExcelLib
                         {
                             if (odex.Alignment.Horizontal != null)
                             {
-                                sni.Horizontal = (DocumentFormat.OpenXml.Spreadsheet.HorizontalAlignmentValues)odex.Alignment.Horizontal;
+                                sni.Horizontal = odex.Alignment.Horizontal;
                             }
                             if (odex.Alignment.Vertical != null)
                             {
-                                sni.Vertical = (DocumentFormat.OpenXml.Spreadsheet.VerticalAlignmentValues)odex.Alignment.Vertical;
+                                sni.Vertical = odex.Alignment.Vertical;
                             }
                             if (odex.Alignment.ShrinkToFit != null)
                             {
-                                sni.ShrinkToFit = (bool)odex.Alignment.ShrinkToFit;
+                                sni.ShrinkToFit = odex.Alignment.ShrinkToFit;
                             }
                             if (odex.Alignment.WrapText != null)
                             {
-                                sni.WrapText = (bool)odex.Alignment.WrapText;
+                                sni.WrapText = odex.Alignment.WrapText;
                             }
                         }
                         string key = sni.Code();
@@ -359,7 +359,7 @@ namespace ExcelLib
 
             try
             {
-                document = SpreadsheetDocument.Open(fileName, readOnly == true ? false : true);
+                document = SpreadsheetDocument.Open(fileName, !readOnly);
                 wbpart = document.WorkbookPart;
                 sheets = wbpart.Workbook.Sheets;
             }
@@ -470,7 +470,7 @@ namespace ExcelLib
             if (startSheetName.Length == 0)
             {
                 startSheetName = SheetID;
-                startSheetID = Convert.ToUInt32(MaxID);
+                startSheetID = MaxID;
             }
 
             writeFlag = true;
@@ -751,7 +751,7 @@ namespace ExcelLib
             Column col = new Column();
             col.Min = UInt32Value.FromUInt32((UInt32)Index);
             col.Max = UInt32Value.FromUInt32((UInt32)Index);
-            col.Width = (double)Width;
+            col.Width = Width;
             col.CustomWidth = true;
             cols.Append(col);
             writeFlag = true;
@@ -1018,7 +1018,7 @@ namespace ExcelLib
 
             string AA0 = columnName + "1";
             string A14 = "A" + rowIndex.ToString();
-            sheetView.Append(new Pane() { HorizontalSplit = nWidth, VerticalSplit = (double)(rowIndex - 1), TopLeftCell = AA, ActivePane = PaneValues.BottomRight, State = PaneStateValues.Frozen });
+            sheetView.Append(new Pane() { HorizontalSplit = nWidth, VerticalSplit = rowIndex - 1, TopLeftCell = AA, ActivePane = PaneValues.BottomRight, State = PaneStateValues.Frozen });
             sheetView.Append(new Selection() { Pane = PaneValues.TopRight, ActiveCell = AA0, SequenceOfReferences =new ListValue<StringValue>() { InnerText = AA0 } });
             sheetView.Append(new Selection() { Pane = PaneValues.BottomLeft, ActiveCell = A14, SequenceOfReferences = new ListValue<StringValue>() { InnerText = A14 } });
             sheetView.Append(new Selection() { Pane = PaneValues.BottomRight, ActiveCell = AA, SequenceOfReferences = new ListValue<StringValue>() { InnerText = AA } });
@@ -1379,7 +1379,7 @@ namespace ExcelLib
             {
                 for (Int32 j = columnName.Length - 1; j >= 0; j--)
                 {
-                    dividend += (short)(((int)columnName[j] - 65 + 1) * i);
+                    dividend += (short)((columnName[j] - 'A' + 1) * i);
                     i *= 26;
                 }
             }
@@ -1400,7 +1400,7 @@ namespace ExcelLib
             for(n++ ; n > 0; n /= 26)
             {
                 n--;
-                ret = (Char)((Int32)'A' + n % 26) + ret;
+                ret = (Char)('A' + n % 26) + ret;
             }
             return ret;
         }
@@ -1463,7 +1463,7 @@ namespace ExcelLib
                         {
                             Int32 height = 0;
                             StyleLineHeightList.TryGetValue(rowIndex, out height);
-                            row.Height = (DocumentFormat.OpenXml.DoubleValue)height;
+                            row.Height = height;
                             row.CustomHeight = true;
                         }
                     }
@@ -1562,7 +1562,7 @@ namespace ExcelLib
                     },
                     ApplyFont = true,
                     ApplyFill = true,
-                    ApplyBorder = sni.BorderId != -1 ? true : false,
+                    ApplyBorder = sni.BorderId != -1,
                     ApplyNumberFormat = true,
                     ApplyProtection = false,
                     ApplyAlignment = true

@@ -601,11 +601,11 @@ namespace ExcelLib
         public static void SetValueEx(String columnName, Int16 rowIndex, String text, int Horizontal, int Vertical, String formating)
         {
             Cell theCell = StyleDataList.CreateCell(columnName, rowIndex);
-            if (Vertical == 10)
+            if (Vertical == (int)Constants.xlTop)
             {
                 Vertical = (int)ExcelLib.vtl.VerticalTop;
             }
-            else if (Vertical == 11)
+            else if (Vertical == (int)Constants.xlBottom)
             {
                 Vertical = (int)ExcelLib.vtl.VerticalBottom;
             }

@@ -539,7 +539,6 @@ namespace ExcelLib
             Boolean ret = false;
             if (sheet != null)
             {
-                string orgName = nName;
                 string name = nName;
                 int nCount = 1;
                 DocumentFormat.OpenXml.Spreadsheet.Sheet foundSheet = null;
@@ -547,7 +546,7 @@ namespace ExcelLib
                 {
                     if (nCount != 1)
                     {
-                        name = orgName + "(" + nCount.ToString() + ")";
+                        name = nName + "(" + nCount.ToString() + ")";
                     }
                     foundSheet = wbpart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Where(s => s.Name == name).FirstOrDefault();
                     nCount++;
@@ -799,7 +798,7 @@ namespace ExcelLib
                             styleIdx = (Int32)theCell.StyleIndex.Value;
                         }
                         StyleNumberIndex sni = GetStyleNumber(styleIdx);
-                        StyleNumberIndex sniNew = new StyleNumberIndex();
+                        StyleNumberIndex sniNew;
                         if (sni == null)
                         {
                             sniNew = thisStyleNumberIndex.Clone();
@@ -854,7 +853,7 @@ namespace ExcelLib
                         styleIdx = (Int32)theCell.StyleIndex.Value;
                     }
                     StyleNumberIndex sni = GetStyleNumber(styleIdx);
-                    StyleNumberIndex sniNew = new StyleNumberIndex();
+                    StyleNumberIndex sniNew;
                     if (sni == null)
                     {
                         sniNew = thisStyleNumberIndex.Clone();
@@ -896,7 +895,7 @@ namespace ExcelLib
                         styleIdx = (Int32)theCell.StyleIndex.Value;
                     }
                     StyleNumberIndex sni = GetStyleNumber(styleIdx);
-                    StyleNumberIndex sniNew = new StyleNumberIndex();
+                    StyleNumberIndex sniNew;
                     if (sni == null)
                     {
                         sniNew = thisStyleNumberIndex.Clone();
@@ -1038,7 +1037,7 @@ namespace ExcelLib
                 styleIdx = (Int32)theCell.StyleIndex.Value;
             }
             StyleNumberIndex sni = GetStyleNumber(styleIdx);
-            StyleNumberIndex sniNew = new StyleNumberIndex();
+            StyleNumberIndex sniNew;
             if (sni == null)
             {
                 sniNew = thisStyleNumberIndex.Clone();
@@ -1078,7 +1077,7 @@ namespace ExcelLib
                 styleIdx = (Int32)theCell.StyleIndex.Value;
             }
             StyleNumberIndex sni = GetStyleNumber(styleIdx);
-            StyleNumberIndex sniNew = new StyleNumberIndex();
+            StyleNumberIndex sniNew;
             if (sni == null)
             {
                 sniNew = thisStyleNumberIndex.Clone();
@@ -1117,7 +1116,7 @@ namespace ExcelLib
             }
             else
             {
-                StyleNumberIndex sni = new StyleNumberIndex();
+                StyleNumberIndex sni;
                 if(styleNumberIndex == null)
                 {
                     sni = thisStyleNumberIndex.Clone();
@@ -1302,12 +1301,11 @@ namespace ExcelLib
 
         public static void SetNumberingStyle( String numbering)
         {
-            String formatCode = numbering;
-            if (StyleNumberingFormat.ContainsKey(formatCode))
+            if (StyleNumberingFormat.ContainsKey(numbering))
             {
                 foreach (var dic in StyleNumberingFormat)
                 {
-                    if (dic.Key == formatCode)
+                    if (dic.Key == numbering)
                     {
                         thisStyleNumberIndex.NumberingID = (Int32)dic.Value.NumberFormatId.Value;
                         break;
@@ -1316,7 +1314,7 @@ namespace ExcelLib
             }
             else
             {
-                StyleNumberingFormat.Add(formatCode,new DocumentFormat.OpenXml.Spreadsheet.NumberingFormat() { NumberFormatId = (UInt32)USER_NUMBERING, FormatCode = numbering });
+                StyleNumberingFormat.Add(numbering,new DocumentFormat.OpenXml.Spreadsheet.NumberingFormat() { NumberFormatId = (UInt32)USER_NUMBERING, FormatCode = numbering });
                 thisStyleNumberIndex.NumberingID = USER_NUMBERING;
                 USER_NUMBERING++;
             }
@@ -1816,19 +1814,14 @@ namespace ExcelLib
             //送信結果
             string strRet = "";
 
-            string strSMTPHost = strSMTPServerName;
-            string strSMTPUser = strSMTPUserID;
-            string strSMTPPW = strSMTPUserPW;
-            int nPortNo = nSMTPPort;
-
             try
             {
                 //SMTPサーバを使用するためのインスタンスを作成
                 using (var client = new SmtpClient())
                 {
                     //eml を送信する
-                    client.Connect(strSMTPHost, nPortNo, nTLS != 0 ? MailKit.Security.SecureSocketOptions.StartTls : MailKit.Security.SecureSocketOptions.SslOnConnect);
-                    client.Authenticate(strSMTPUser, strSMTPPW);
+                    client.Connect(strSMTPServerName, nSMTPPort, nTLS != 0 ? MailKit.Security.SecureSocketOptions.StartTls : MailKit.Security.SecureSocketOptions.SslOnConnect);
+                    client.Authenticate(strSMTPUserID, strSMTPUserPW);
                     if (strMailPath != null && strMailPath != "" && System.IO.File.Exists(strMailPath))
                     {
                         MimeMessage message2 = MimeMessage.Load(strMailPath);

@@ -253,33 +253,33 @@ namespace ExcelLib
                 }
                 if (wsp.Stylesheet.CellFormats != null)
                 {
-                    IEnumerable<CellFormat> oCells = wsp.Stylesheet.CellFormats.OfType<CellFormat>();
+                    IEnumerable<CellFormat> oCellFormats = wsp.Stylesheet.CellFormats.OfType<CellFormat>();
                     int idx = 0;
-                    foreach (var odex in oCells)
+                    foreach (var oCellFormat in oCellFormats)
                     {
                         StyleNumberIndex sni = new StyleNumberIndex();
                         sni.Number = idx++;
-                        sni.FontID = (int)(odex.FontId == null ? 0 : odex.FontId.Value);
-                        sni.FillId = (int)(odex.FillId == null ? 0 : odex.FillId.Value);
-                        sni.BorderId = (int)(odex.BorderId == null ? 0 : odex.BorderId.Value);
-                        sni.NumberingID = (int)(odex.NumberFormatId == null ? 0 : odex.NumberFormatId.Value);
-                        if (odex.Alignment != null)
+                        sni.FontID = (int)(oCellFormat.FontId == null ? 0 : oCellFormat.FontId.Value);
+                        sni.FillId = (int)(oCellFormat.FillId == null ? 0 : oCellFormat.FillId.Value);
+                        sni.BorderId = (int)(oCellFormat.BorderId == null ? 0 : oCellFormat.BorderId.Value);
+                        sni.NumberingID = (int)(oCellFormat.NumberFormatId == null ? 0 : oCellFormat.NumberFormatId.Value);
+                        if (oCellFormat.Alignment != null)
                         {
-                            if (odex.Alignment.Horizontal != null)
+                            if (oCellFormat.Alignment.Horizontal != null)
                             {
-                                sni.Horizontal = odex.Alignment.Horizontal;
+                                sni.Horizontal = oCellFormat.Alignment.Horizontal;
                             }
-                            if (odex.Alignment.Vertical != null)
+                            if (oCellFormat.Alignment.Vertical != null)
                             {
-                                sni.Vertical = odex.Alignment.Vertical;
+                                sni.Vertical = oCellFormat.Alignment.Vertical;
                             }
-                            if (odex.Alignment.ShrinkToFit != null)
+                            if (oCellFormat.Alignment.ShrinkToFit != null)
                             {
-                                sni.ShrinkToFit = odex.Alignment.ShrinkToFit;
+                                sni.ShrinkToFit = oCellFormat.Alignment.ShrinkToFit;
                             }
-                            if (odex.Alignment.WrapText != null)
+                            if (oCellFormat.Alignment.WrapText != null)
                             {
-                                sni.WrapText = odex.Alignment.WrapText;
+                                sni.WrapText = oCellFormat.Alignment.WrapText;
                             }
                         }
                         string key = sni.Code();
@@ -1012,15 +1012,15 @@ namespace ExcelLib
                 sheetViewS.Append(sheetView);
             }
 
-            string AA = columnName + rowIndex.ToString();
+            string topLeftCell = columnName + rowIndex.ToString();
             Int16 nWidth = GetColumnIndexByName(columnName);
 
-            string AA0 = columnName + "1";
-            string A14 = "A" + rowIndex.ToString();
-            sheetView.Append(new Pane() { HorizontalSplit = nWidth, VerticalSplit = rowIndex - 1, TopLeftCell = AA, ActivePane = PaneValues.BottomRight, State = PaneStateValues.Frozen });
-            sheetView.Append(new Selection() { Pane = PaneValues.TopRight, ActiveCell = AA0, SequenceOfReferences =new ListValue<StringValue>() { InnerText = AA0 } });
-            sheetView.Append(new Selection() { Pane = PaneValues.BottomLeft, ActiveCell = A14, SequenceOfReferences = new ListValue<StringValue>() { InnerText = A14 } });
-            sheetView.Append(new Selection() { Pane = PaneValues.BottomRight, ActiveCell = AA, SequenceOfReferences = new ListValue<StringValue>() { InnerText = AA } });
+            string topRightPaneCell = columnName + "1";
+            string bottomLeftPaneCell = "A" + rowIndex.ToString();
+            sheetView.Append(new Pane() { HorizontalSplit = nWidth, VerticalSplit = rowIndex - 1, TopLeftCell = topLeftCell, ActivePane = PaneValues.BottomRight, State = PaneStateValues.Frozen });
+            sheetView.Append(new Selection() { Pane = PaneValues.TopRight, ActiveCell = topRightPaneCell, SequenceOfReferences =new ListValue<StringValue>() { InnerText = topRightPaneCell } });
+            sheetView.Append(new Selection() { Pane = PaneValues.BottomLeft, ActiveCell = bottomLeftPaneCell, SequenceOfReferences = new ListValue<StringValue>() { InnerText = bottomLeftPaneCell } });
+            sheetView.Append(new Selection() { Pane = PaneValues.BottomRight, ActiveCell = topLeftCell, SequenceOfReferences = new ListValue<StringValue>() { InnerText = topLeftCell } });
 
             writeFlag = true;
         }
@@ -1730,13 +1730,13 @@ namespace ExcelLib
         /// <summary>
         /// Excel CSV出力
         /// </summary>
-        /// <param name="columnName"></param>
+        /// <param name="fileName"></param>
         /// <returns></returns>
-        public static Boolean ToCsv(String columnName)
+        public static Boolean ToCsv(String fileName)
         {
             Boolean ret = false;
             Encoding enc = System.Text.Encoding.GetEncoding("Shift_JIS");
-            using (StreamWriter sw = new StreamWriter(columnName, false,enc))
+            using (StreamWriter sw = new StreamWriter(fileName, false,enc))
             {
                 Int16 PrevRowIndex = -1;
                 Int16 PrevColIndex = 0;
@@ -1824,22 +1824,22 @@ namespace ExcelLib
                     client.Authenticate(strSMTPUserID, strSMTPUserPW);
                     if (strMailPath != null && strMailPath != "" && System.IO.File.Exists(strMailPath))
                     {
-                        MimeMessage message2 = MimeMessage.Load(strMailPath);
+                        MimeMessage emlMessage = MimeMessage.Load(strMailPath);
 
                         var message = new MimeMessage();
                         // 送信元・送信先は引数を優先し、空ならメールファイルのものを使う
-                        message.From.Add(strFromAddress != null && strFromAddress != "" ? new MailboxAddress("", strFromAddress) : new MailboxAddress(message2.From[0].Name, ((MailboxAddress)message2.From[0]).Address));
-                        message.To.Add(strToAddress != null && strToAddress != "" ? new MailboxAddress("", strToAddress) : new MailboxAddress(message2.To[0].Name, ((MailboxAddress)message2.To[0]).Address));
+                        message.From.Add(strFromAddress != null && strFromAddress != "" ? new MailboxAddress("", strFromAddress) : new MailboxAddress(emlMessage.From[0].Name, ((MailboxAddress)emlMessage.From[0]).Address));
+                        message.To.Add(strToAddress != null && strToAddress != "" ? new MailboxAddress("", strToAddress) : new MailboxAddress(emlMessage.To[0].Name, ((MailboxAddress)emlMessage.To[0]).Address));
                         if (strBCCAddress != null && strBCCAddress != "")
                         {
                             message.Bcc.Add(new MailboxAddress("", strBCCAddress));
                         }
 
-                        message.Subject = message2.Subject;
-                        message.Body = message2.Body;
+                        message.Subject = emlMessage.Subject;
+                        message.Body = emlMessage.Body;
 
-                        string strErr = client.Send(message);
-                        strRet = "ok " + strErr;
+                        string strResponse = client.Send(message);
+                        strRet = "ok " + strResponse;
                     }
                     else
                     {

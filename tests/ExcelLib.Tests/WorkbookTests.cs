@@ -235,6 +235,13 @@ namespace ExcelLib.Tests
             ExcelLib.CloseSheet();
             ExcelLib.Close();
 
+            // 開いたシートに罫線だけを引いても保存される
+            ExcelLib.Open(path, false);
+            ExcelLib.OpenSheet(3);
+            ExcelLib.Keisen("B", 2, "B", 2, 1, 0);
+            ExcelLib.CloseSheet();
+            ExcelLib.Close();
+
             using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
             {
                 Border[] borders = doc.WorkbookPart.WorkbookStylesPart.Stylesheet.Borders.Elements<Border>().ToArray();
@@ -255,7 +262,10 @@ namespace ExcelLib.Tests
                 Cell f1 = ((WorksheetPart)doc.WorkbookPart.GetPartById(all[1].Id)).Worksheet.Descendants<Cell>().Single();
                 Border f1Border = borders[doc.WorkbookPart.WorkbookStylesPart.Stylesheet.CellFormats.Elements<CellFormat>().ElementAt((int)f1.StyleIndex.Value).BorderId.Value];
                 Assert.Equal(BorderStyleValues.Thin, f1Border.TopBorder.Style.Value);
-                Assert.Equal("A1", ((WorksheetPart)doc.WorkbookPart.GetPartById(all[2].Id)).Worksheet.Descendants<Cell>().Single().CellReference.Value);
+                Cell[] third = ((WorksheetPart)doc.WorkbookPart.GetPartById(all[2].Id)).Worksheet.Descendants<Cell>().ToArray();
+                Assert.Equal(new[] { "A1", "B2" }, third.Select(c => c.CellReference.Value));
+                Border b2Border = borders[doc.WorkbookPart.WorkbookStylesPart.Stylesheet.CellFormats.Elements<CellFormat>().ElementAt((int)third[1].StyleIndex.Value).BorderId.Value];
+                Assert.Equal(BorderStyleValues.Thin, b2Border.TopBorder.Style.Value);
             }
         }
         [Fact]

@@ -776,6 +776,7 @@ namespace ExcelLib
                 _style = style,
                 _waku = waku
             });
+            writeFlag = true;
         }
         public static void KeisenCreate()
         {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Xunit;
 
@@ -193,6 +194,22 @@ namespace ExcelLib.Tests
             ExcelLib.SetMerge("A", 3, "C", 3);
             ExcelLib.FreezePanes("B", 2);
             ExcelLib.CloseSheet();
+            ExcelLib.CreateSheet(2);
+            ExcelLib.CloseSheet();
+            ExcelLib.Close();
+
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, true))
+            {
+                // Close は最初のシートを選択状態にする
+                Assert.True(FirstWorksheet(doc).Descendants<SheetView>().Single().TabSelected.Value);
+                // Excel で保存したシートのように選択範囲だけのビューを持たせる
+                Sheet second = doc.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Last();
+                ((WorksheetPart)doc.WorkbookPart.GetPartById(second.Id)).Worksheet.InsertAt(new SheetViews(new SheetView(new Selection() { ActiveCell = "A1" }) { WorkbookViewId = 0 }), 0);
+            }
+            ExcelLib.Open(path, false);
+            ExcelLib.OpenSheet(2);
+            ExcelLib.FreezePanes("A", 2);
+            ExcelLib.SetColumnWidth(1, 10);
             ExcelLib.Close();
 
             using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
@@ -211,6 +228,8 @@ namespace ExcelLib.Tests
                 Assert.Equal(1, pane.VerticalSplit.Value);
                 Assert.Equal("B2", pane.TopLeftCell.Value);
                 Assert.Equal(PaneStateValues.Frozen, pane.State.Value);
+                // 開いたシートに枠固定と列幅を設定しても要素の順序は正しい
+                Assert.DoesNotContain(new OpenXmlValidator().Validate(doc), e => e.Part is WorksheetPart);
             }
         }
 

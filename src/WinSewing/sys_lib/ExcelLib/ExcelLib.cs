@@ -745,7 +745,7 @@ namespace ExcelLib
             if (cols == null)
             {
                 cols = new Columns();
-                wspart.Worksheet.InsertAt(cols, 0);
+                wspart.Worksheet.InsertBefore(cols, wspart.Worksheet.GetFirstChild<SheetData>());
             }
             Column col = new Column();
             col.Min = UInt32Value.FromUInt32((UInt32)Index);
@@ -1018,7 +1018,7 @@ namespace ExcelLib
 
             string topRightPaneCell = columnName + "1";
             string bottomLeftPaneCell = "A" + rowIndex.ToString();
-            sheetView.Append(new Pane() { HorizontalSplit = nWidth, VerticalSplit = rowIndex - 1, TopLeftCell = topLeftCell, ActivePane = PaneValues.BottomRight, State = PaneStateValues.Frozen });
+            sheetView.InsertAt(new Pane() { HorizontalSplit = nWidth, VerticalSplit = rowIndex - 1, TopLeftCell = topLeftCell, ActivePane = PaneValues.BottomRight, State = PaneStateValues.Frozen }, 0);
             sheetView.Append(new Selection() { Pane = PaneValues.TopRight, ActiveCell = topRightPaneCell, SequenceOfReferences =new ListValue<StringValue>() { InnerText = topRightPaneCell } });
             sheetView.Append(new Selection() { Pane = PaneValues.BottomLeft, ActiveCell = bottomLeftPaneCell, SequenceOfReferences = new ListValue<StringValue>() { InnerText = bottomLeftPaneCell } });
             sheetView.Append(new Selection() { Pane = PaneValues.BottomRight, ActiveCell = topLeftCell, SequenceOfReferences = new ListValue<StringValue>() { InnerText = topLeftCell } });
@@ -1582,7 +1582,7 @@ namespace ExcelLib
                 if (key.Key.Contains("/xl/worksheets/sheet"))
                 {
                     ChangeTabSelected((WorksheetPart)UriPartDictionary[key.Key], false);
-                    if (key.Key == string.Format("/xl/worksheets/sheet{0}.xml", nIdx))
+                    if (key.Key == string.Format("/xl/worksheets/sheet{0}.xml", nIdx + 1))
                     {
                         ChangeTabSelected((WorksheetPart)UriPartDictionary[key.Key], true);
                     }
@@ -1663,7 +1663,8 @@ namespace ExcelLib
                 var sheetView = sheetViews.GetFirstChild<SheetView>();
                 if (sheetView != null)
                 {
-                    sheetView.TabSelected = null;
+                    sheetView.TabSelected = tabSelected;
+                    worksheetPart.Worksheet.Save();
                 }
             }
         }

@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Spreadsheet;
+using DocumentFormat.OpenXml.Validation;
 using Xunit;
 
 // ExcelLib は状態を static に持つので、テストは並列に走らせない
